@@ -137,9 +137,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        *(double*)(ptrX + (j * cols + i) * xInc) = (double)zividArray[j, i, 0];
-                        *(double*)(ptrY + (j * cols + i) * yInc) = (double)zividArray[j, i, 1];
-                        *(double*)(ptrZ + (j * cols + i) * zInc) = (double)zividArray[j, i, 2];
+                        *(float*)(ptrX + (j * cols + i) * xInc) = zividArray[j, i, 0];
+                        *(float*)(ptrY + (j * cols + i) * yInc) = zividArray[j, i, 1];
+                        *(float*)(ptrZ + (j * cols + i) * zInc) = zividArray[j, i, 2];
                         accessI[j, i] = (byte)zividArray[j, i, 3];
 
                     }
@@ -194,9 +194,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        *(double*)(ptrX + (j * cols + i) * xInc) = (double)zividArray[j, i, 0];
-                        *(double*)(ptrY + (j * cols + i) * yInc) = (double)zividArray[j, i, 1];
-                        *(double*)(ptrZ + (j * cols + i) * zInc) = (double)zividArray[j, i, 2];
+                        *(float*)(ptrX + (j * cols + i) * xInc) = zividArray[j, i, 0];
+                        *(float*)(ptrY + (j * cols + i) * yInc) = zividArray[j, i, 1];
+                        *(float*)(ptrZ + (j * cols + i) * zInc) = zividArray[j, i, 2];
                         
                         accessI[j, i] = (byte)zividArray[j, i, 3];
                         accessR[j, i] = (byte)zividArray[j, i, 4];
@@ -253,9 +253,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        *(double*)(ptrX + (j * cols + i) * xInc) = (double)zividArray[j, i, 0];
-                        *(double*)(ptrY + (j * cols + i) * yInc) = (double)zividArray[j, i, 1];
-                        *(double*)(ptrZ + (j * cols + i) * zInc) = (double)zividArray[j, i, 2];
+                        *(float*)(ptrX + (j * cols + i) * xInc) = zividArray[j, i, 0];
+                        *(float*)(ptrY + (j * cols + i) * yInc) = zividArray[j, i, 1];
+                        *(float*)(ptrZ + (j * cols + i) * zInc) = zividArray[j, i, 2];
 
                         accessR[j, i] = (byte)zividArray[j, i, 4];
                         accessG[j, i] = (byte)zividArray[j, i, 5];
@@ -304,9 +304,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        *(double*)(ptrX + (j * cols + i) * xInc) = (double)zividArray[j, i, 0];
-                        *(double*)(ptrY + (j * cols + i) * yInc) = (double)zividArray[j, i, 1];
-                        *(double*)(ptrZ + (j * cols + i) * zInc) = (double)zividArray[j, i, 2];
+                        *(float*)(ptrX + (j * cols + i) * xInc) = zividArray[j, i, 0];
+                        *(float*)(ptrY + (j * cols + i) * yInc) = zividArray[j, i, 1];
+                        *(float*)(ptrZ + (j * cols + i) * zInc) = zividArray[j, i, 2];
 
                     }
 
