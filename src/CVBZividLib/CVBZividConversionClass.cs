@@ -79,7 +79,7 @@ namespace CVBZividLib
                     {                        
                         Point3Dcf p = new Point3Dcf(zividArray[j, i, 0], zividArray[j, i, 1], zividArray[j, i, 2]);
 
-                        points[i + (j * cols) - nANs] = p;
+                        points[i + (j * cols)] = p;
                     }
                 });
             }
@@ -121,9 +121,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        float* px = (float*)(ptrX + xInc * i + (j * cols - nANs) * xInc);
-                        float* py = (float*)(ptrY + yInc * i + (j * cols - nANs) * yInc);
-                        float* pz = (float*)(ptrZ + zInc * i + (j * cols - nANs) * zInc);
+                        float* px = (float*)(ptrX + xInc * i + (j * cols) * xInc);
+                        float* py = (float*)(ptrY + yInc * i + (j * cols) * yInc);
+                        float* pz = (float*)(ptrZ + zInc * i + (j * cols) * zInc);
 
                         // crop coordinates 
                         float xcoord = zividArray[j, i, 0];
@@ -243,9 +243,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        float* px = (float*)(ptrX + xInc * i + (j * cols - nANs) * xInc);
-                        float* py = (float*)(ptrY + yInc * i + (j * cols - nANs) * yInc);
-                        float* pz = (float*)(ptrZ + zInc * i + (j * cols - nANs) * zInc);
+                        float* px = (float*)(ptrX + xInc * i + (j * cols) * xInc);
+                        float* py = (float*)(ptrY + yInc * i + (j * cols) * yInc);
+                        float* pz = (float*)(ptrZ + zInc * i + (j * cols) * zInc);
 
                         // crop coordinates 
                         float xcoord = zividArray[j, i, 0];
@@ -364,9 +364,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        float* px = (float*)(ptrX + xInc * i + (j * cols - nANs) * xInc);
-                        float* py = (float*)(ptrY + yInc * i + (j * cols - nANs) * yInc);
-                        float* pz = (float*)(ptrZ + zInc * i + (j * cols - nANs) * zInc);
+                        float* px = (float*)(ptrX + xInc * i + (j * cols) * xInc);
+                        float* py = (float*)(ptrY + yInc * i + (j * cols) * yInc);
+                        float* pz = (float*)(ptrZ + zInc * i + (j * cols) * zInc);
 
                         // crop coordinates 
                         float xcoord = zividArray[j, i, 0];
@@ -447,9 +447,9 @@ namespace CVBZividLib
                     }
                     else
                     {
-                        float* px = (float*)(ptrX + xInc * i + (j * cols - nANs) * xInc);
-                        float* py = (float*)(ptrY + yInc * i + (j * cols - nANs) * yInc);
-                        float* pz = (float*)(ptrZ + zInc * i + (j * cols - nANs) * zInc);
+                        float* px = (float*)(ptrX + xInc * i + (j * cols) * xInc);
+                        float* py = (float*)(ptrY + yInc * i + (j * cols) * yInc);
+                        float* pz = (float*)(ptrZ + zInc * i + (j * cols) * zInc);
 
                         // crop coordinates 
                         float xcoord = zividArray[j, i, 0];
