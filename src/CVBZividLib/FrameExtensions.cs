@@ -58,7 +58,7 @@ namespace CVBZividLib
             int rows = Convert.ToInt32(zividFrame.DeviceCloud.Rows);
             int cols = Convert.ToInt32(zividFrame.DeviceCloud.Cols);
             float[,,] zividArray = FrameExtensions.ZividPointcloud2ZividArray(zividFrame);
-            var cvbColorImage = new Image(rows, cols, (int)3);
+            var cvbColorImage = new Image(rows, cols, 3);
 
             var accessR = cvbColorImage.Planes[0].GetLinearAccess<byte>();
             var accessG = cvbColorImage.Planes[1].GetLinearAccess<byte>();
@@ -68,9 +68,9 @@ namespace CVBZividLib
             {
                 Parallel.For(0, rows, x =>
                 {
-                    accessR[x, y] = (byte)zividArray[x, y, (int)4];
-                    accessG[x, y] = (byte)zividArray[x, y, (int)5];
-                    accessB[x, y] = (byte)zividArray[x, y, (int)6];
+                    accessR[x, y] = (byte)zividArray[x, y, 4];
+                    accessG[x, y] = (byte)zividArray[x, y, 5];
+                    accessB[x, y] = (byte)zividArray[x, y, 6];
                 });
             });
 
@@ -87,7 +87,7 @@ namespace CVBZividLib
             int rows = Convert.ToInt32(zividFrame.DeviceCloud.Rows);
             int cols = Convert.ToInt32(zividFrame.DeviceCloud.Cols);
             float[,,] zividArray = FrameExtensions.ZividPointcloud2ZividArray(zividFrame);
-            var cvbDepthImage = new Image(rows, cols, (int)1);
+            var cvbDepthImage = new Image(rows, cols, 1);
 
             var accessI = cvbDepthImage.Planes[0].GetLinearAccess<byte>();
 
@@ -95,7 +95,7 @@ namespace CVBZividLib
             {
                 Parallel.For(0, rows, x =>
                 {
-                    accessI[x, y] = (byte)zividArray[x, y, (int)3];
+                    accessI[x, y] = (byte)zividArray[x, y, 3];
                 });
             });
 
@@ -120,7 +120,7 @@ namespace CVBZividLib
             var yInc = creator.PointComponents.Y.Increment.ToInt64();
             var zInc = creator.PointComponents.Z.Increment.ToInt64();
 
-            Image cvbColorImage = new Image(rows, cols, (int)3);
+            Image cvbColorImage = new Image(rows, cols, 3);
 
             var accessI = cvbColorImage.Planes[0].GetLinearAccess<byte>();
 
@@ -171,9 +171,9 @@ namespace CVBZividLib
             var yInc = creator.PointComponents.Y.Increment.ToInt64();
             var zInc = creator.PointComponents.Z.Increment.ToInt64();
 
-            Image cvbColorImage = new Image(rows, cols, (int)3);
+            Image cvbColorImage = new Image(rows, cols, 3);
 
-            Image cvbDepthImage = new Image(rows, cols, (int)1);
+            Image cvbDepthImage = new Image(rows, cols, 1);
 
             var accessR = cvbColorImage.Planes[0].GetLinearAccess<byte>();
             var accessG = cvbColorImage.Planes[1].GetLinearAccess<byte>();
@@ -232,7 +232,7 @@ namespace CVBZividLib
             var yInc = creator.PointComponents.Y.Increment.ToInt64();
             var zInc = creator.PointComponents.Z.Increment.ToInt64();
 
-            Image cvbColorImage = new Image(rows, cols, (int)3);
+            Image cvbColorImage = new Image(rows, cols, 3);
 
 
             var accessR = cvbColorImage.Planes[0].GetLinearAccess<byte>();
