@@ -62,8 +62,8 @@ namespace CVBZividLib
                 throw new ArgumentNullException("zividArray");
             }
 
-            int rows = Convert.ToInt32(zividArray.GetLength(0));
-            int cols = Convert.ToInt32(zividArray.GetLength(1));
+            int rows = zividArray.GetLength(0);
+            int cols = zividArray.GetLength(1);
             Point3Dcf[] points = new Point3Dcf[rows * cols];
             int nANs = 0;
 
@@ -95,8 +95,8 @@ namespace CVBZividLib
                 throw new ArgumentNullException("zividArray");
             }
 
-            int rows = Convert.ToInt32(zividArray.GetLength(0));
-            int cols = Convert.ToInt32(zividArray.GetLength(1));
+            int rows = zividArray.GetLength(0);
+            int cols = zividArray.GetLength(1);
             SparsePointCloud outputCVBPC = new SparsePointCloud(rows * cols);
             PointCloud outputPC;
 

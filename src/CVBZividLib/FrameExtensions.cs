@@ -282,8 +282,8 @@ namespace CVBZividLib
 
         public static unsafe PointCloud ZividArray2CVBPointcloud(float[,,] zividArray)
         {
-            int rows = Convert.ToInt32(zividArray.GetLength(0));
-            int cols = Convert.ToInt32(zividArray.GetLength(1));
+            int rows = zividArray.GetLength(0);
+            int cols = zividArray.GetLength(1);
             int nANs = 0;
 
             var creator = new SparsePointCloud(rows * cols);
