@@ -120,9 +120,9 @@ namespace CVBZividLib
             var yInc = creator.PointComponents.Y.Increment.ToInt64();
             var zInc = creator.PointComponents.Z.Increment.ToInt64();
 
-            Image cvbColorImage = new Image(rows, cols, 3);
+            Image cvbDepthImage = new Image(rows, cols, 3);
 
-            var accessI = cvbColorImage.Planes[0].GetLinearAccess<byte>();
+            var accessI = cvbDepthImage.Planes[0].GetLinearAccess<byte>();
 
             byte* ptrX = (byte*)(creator.PointComponents.X.BasePtr);
             byte* ptrY = (byte*)(creator.PointComponents.Y.BasePtr);
@@ -148,7 +148,7 @@ namespace CVBZividLib
             }
 
             PointCloud cvbPointcloud = CropNullpoints(creator, rows, cols);
-            CVBZividObject zividObject = new CVBZividObject(cvbPointcloud, null, cvbColorImage);
+            CVBZividObject zividObject = new CVBZividObject(cvbPointcloud, null, cvbDepthImage);
             return zividObject;
         }
 
