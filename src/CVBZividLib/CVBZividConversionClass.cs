@@ -35,9 +35,6 @@ namespace CVBZividLib
                 throw new ArgumentNullException("zividFrame");
             }
 
-            int rows = Convert.ToInt32(zividFrame.DeviceCloud.Rows);
-            int cols = Convert.ToInt32(zividFrame.DeviceCloud.Cols);
-
             float[,,] zividArray = ZividPointcloud2ZividArray(zividFrame);
             PointCloud outputPointCloud = ZividArray2CVBPointcloud(zividArray);
             return outputPointCloud;

@@ -27,9 +27,6 @@ namespace CVBZividLib
             {
                 throw new ArgumentNullException("zividFrame");
             }
-            var rows = Convert.ToInt32(zividFrame.DeviceCloud.Cols);
-            var cols = Convert.ToInt32(zividFrame.DeviceCloud.Rows);
-
             float[,,] zividArray = FrameExtensions.ZividPointcloud2ZividArray(zividFrame);
             PointCloud cvbPointCloud = ZividArray2CVBPointcloud(zividArray);
 
